@@ -1,0 +1,97 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ConnectivityTestDRASANOR.Tests
+{
+	// Runs the program's own jobs against the servers that stubs/servers/start runs on this machine.
+	public class ProgramTests
+	{
+		private static readonly Type Program = Type.GetType("ConnectivityTestDRASANOR.Program, ConnectivityTestDRASANOR");
+
+		// Calls the job with the console captured, and returns what it printed and then what it returned.
+		private static string Run(string job, params object[] args)
+		{
+			var console = Console.Out;
+			var output = new StringWriter();
+			Console.SetOut(output);
+			try
+			{
+				output.Write(Program.GetMethod(job, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args));
+			}
+			finally
+			{
+				Console.SetOut(console);
+			}
+			return output.ToString();
+		}
+
+		private static void Shell(string command)
+		{
+			var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../.."));
+			var shell = Process.Start(new ProcessStartInfo("bash", new[] { "-c", command }) { WorkingDirectory = root });
+			shell.WaitForExit();
+			Assert.Equal(0, shell.ExitCode);
+		}
+
+		[Fact]
+		public void AddressResolutionIsTrueForEachHostAndFalseForAnUnknownOne()
+		{
+			Assert.Equal(5, Regex.Matches(Run("HostResolution"), @"\.\.\. \t\tTrue").Count);
+			Assert.Equal("False", Run("PingHost", "nowhere.invalid"));
+		}
+
+		[Fact]
+		public void BothRemoteAccessServersAreAccessible()
+		{
+			var output = Run("XmppCheck");
+			Assert.Contains("LannoFen Remote Access Server is accessible.", output);
+			Assert.Contains("LannoFen Beta Remote Access Server is accessible.", output);
+			Assert.DoesNotContain("outbound", output);
+		}
+
+		[Fact]
+		public void LoginWorksOnBothRemoteAccessServers()
+		{
+			var output = Run("XmppFullCheck");
+			Assert.Contains("Connection to LannoFen Remote Access Server worked.", output);
+			Assert.Contains("Connection to LannoFen Beta Remote Access Server worked!", output);
+		}
+
+		[Fact]
+		public void RefusedLoginPrintsFailedAndTheReason()
+		{
+			Shell("prosodyctl --config stubs/servers/prosody.cfg.lua deluser YOUR_USERNAME@relayhub.example");
+			try
+			{
+				Assert.Matches("Connection to LannoFen Remote Access Server failed!\n.*not-authorized", Run("XmppFullCheck"));
+			}
+			finally
+			{
+				Shell("stubs/servers/start");
+			}
+		}
+
+		[Fact]
+		public void WithTheServersDownTheOutboundPortIsTested()
+		{
+			Shell("for p in $(cat /tmp/relayhub/*.pid); do kill $p; while kill -0 $p 2>/dev/null; do sleep 0.1; done; done");
+			try
+			{
+				var output = Run("XmppCheck");
+				Assert.Contains("LannoFen Remote Access Server is not accessible!", output);
+				Assert.Contains("LannoFen Beta Remote Access Server is not accessible!", output);
+				Assert.Matches("Testing if outbound port is blocked...\nOutbound port is (working|possibly being blocked!)", output);
+			}
+			finally
+			{
+				Shell("stubs/servers/start");
+			}
+		}
+	}
+}
