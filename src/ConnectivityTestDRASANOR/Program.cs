@@ -215,7 +215,7 @@ namespace ConnectivityTestDRASANOR
 	    private static void OutputData(string args)
 	    {
 		    var uBuilder = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
-		    var path = Path.GetDirectoryName(Uri.UnescapeDataString(uBuilder.Path)) + @"\stun_client\stunclient.exe";
+		    var path = Path.Combine(Path.GetDirectoryName(Uri.UnescapeDataString(uBuilder.Path)), "stun_client", "stunclient.exe");
 		    var process = new Process
 		    {
 			    StartInfo =

@@ -78,7 +78,25 @@ namespace ConnectivityTestDRASANOR.Tests
 		}
 
 		[Fact]
-		public void WithTheServersDownTheOutboundPortIsTested()
+		public void BothP2PServersAreAccessible()
+		{
+			Assert.Contains("LannoFen P2P Server is accessible.", Run("StunCheck"));
+			Assert.Contains("LannoFen Android P2P Server is accessible.", Run("StunBetaCheck"));
+		}
+
+		[Fact]
+		public void EachStunClientRunIsRelayed()
+		{
+			foreach (var (job, alternate) in new[] { ("ExternalStunCheck", "127.0.0.6:3479"), ("ExternalBetaStunCheck", "127.0.0.7:81") })
+			{
+				var output = Run(job);
+				Assert.Equal(2, Regex.Matches(output, @"response 1\n(?:.*\n)*?.*reflexive addr: 127\.0\.0\.1:\d+").Count);
+				Assert.Contains("Other addr: : " + alternate, output);
+			}
+		}
+
+		[Fact]
+		public void WithTheServersDownTheOutboundPortIsTestedAndThePortsToOpenAreNamed()
 		{
 			Shell("for p in $(cat /tmp/relayhub/*.pid); do kill $p; while kill -0 $p 2>/dev/null; do sleep 0.1; done; done");
 			try
@@ -87,6 +105,8 @@ namespace ConnectivityTestDRASANOR.Tests
 				Assert.Contains("LannoFen Remote Access Server is not accessible!", output);
 				Assert.Contains("LannoFen Beta Remote Access Server is not accessible!", output);
 				Assert.Matches("Testing if outbound port is blocked...\nOutbound port is (working|possibly being blocked!)", output);
+				Assert.Contains("not accessible! Make sure you are not blocking outbound port 3478", Run("StunCheck"));
+				Assert.Contains("not accessible! Make sure you are not blocking outbound port 80", Run("StunBetaCheck"));
 			}
 			finally
 			{
