@@ -61,11 +61,11 @@ namespace ConnectivityTestDRASANOR
 				    }
 				    c.Close();
 			    }
-			    catch (Exception k)
+			    catch (Exception e)
 			    {
 				    Console.ForegroundColor = ConsoleColor.Red;
 				    Console.WriteLine("Connection to LannoFen Remote Access Server failed!");
-                    Console.WriteLine(k.Message);
+                    Console.WriteLine(e.Message);
 			    }
 		    }
 
