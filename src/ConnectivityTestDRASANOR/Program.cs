@@ -212,7 +212,7 @@ namespace ConnectivityTestDRASANOR
 	    }
 
 
-	    private static void OutputData(string args)
+	    private static void RunStunClient(string args)
 	    {
 		    var uBuilder = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
 		    var path = Path.Combine(Path.GetDirectoryName(Uri.UnescapeDataString(uBuilder.Path)), "stun_client", "stunclient.exe");
@@ -243,9 +243,9 @@ namespace ConnectivityTestDRASANOR
 
 	    private static void ExternalStunCheck()
 	    {
-		    OutputData("stun.relayhub.example 3478");
+		    RunStunClient("stun.relayhub.example 3478");
 		    Console.WriteLine("");
-		    OutputData("--mode behavior stun.relayhub.example 3478");
+		    RunStunClient("--mode behavior stun.relayhub.example 3478");
 		    Console.WriteLine("");
 
 
@@ -253,9 +253,9 @@ namespace ConnectivityTestDRASANOR
 
 		private static void ExternalBetaStunCheck()
 	    {
-		    OutputData("stun2.relayhub.example 80");
+		    RunStunClient("stun2.relayhub.example 80");
 			Console.WriteLine("");
-		    OutputData("--mode behavior stun2.relayhub.example 80");
+		    RunStunClient("--mode behavior stun2.relayhub.example 80");
 		    Console.WriteLine("");
 			
 
